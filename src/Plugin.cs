@@ -99,6 +99,7 @@ public class SnakeGameEngine : MonoBehaviour
     private List<Vector2Int> snakeBody = new List<Vector2Int>();
     private List<GameObject> snakeIcons = new List<GameObject>();
     private Vector2Int moveDir = Vector2Int.right;
+    private Vector2Int lastDir = Vector2Int.right; // the direction of the last move
     private Image[,] gridBackgrounds;
     private GameObject gridParent;
     private Text scoreText;
@@ -171,7 +172,7 @@ public class SnakeGameEngine : MonoBehaviour
         score = 0;
         speedTimer = 0f;
         currentTickRate = SnakePlugin.InitialSpeed.Value; // 恢复初始速度
-        moveDir = Vector2Int.right;
+        moveDir = lastDir = Vector2Int.right;
 
         UpdateScoreUI();
 
@@ -193,12 +194,12 @@ public class SnakeGameEngine : MonoBehaviour
     void Update()
     {
         if (isGameOver) { if (Input.GetKeyDown(KeyCode.R)) Restart(); return; }
-        // Each check compares against moveDir, which may already have been changed this frame, so
-        // two keys pressed in one frame can still reverse the snake into itself.
-        if ((Input.GetKeyDown(KeyCode.W) || Input.GetKeyDown(KeyCode.UpArrow)) && moveDir != Vector2Int.down) moveDir = Vector2Int.up;
-        if ((Input.GetKeyDown(KeyCode.S) || Input.GetKeyDown(KeyCode.DownArrow)) && moveDir != Vector2Int.up) moveDir = Vector2Int.down;
-        if ((Input.GetKeyDown(KeyCode.A) || Input.GetKeyDown(KeyCode.LeftArrow)) && moveDir != Vector2Int.right) moveDir = Vector2Int.left;
-        if ((Input.GetKeyDown(KeyCode.D) || Input.GetKeyDown(KeyCode.RightArrow)) && moveDir != Vector2Int.left) moveDir = Vector2Int.right;
+        // Each check compares against lastDir, not moveDir, which keys may already have changed since the
+        // last move, so no keys, in one frame or in several, can reverse the snake into itself.
+        if ((Input.GetKeyDown(KeyCode.W) || Input.GetKeyDown(KeyCode.UpArrow)) && lastDir != Vector2Int.down) moveDir = Vector2Int.up;
+        if ((Input.GetKeyDown(KeyCode.S) || Input.GetKeyDown(KeyCode.DownArrow)) && lastDir != Vector2Int.up) moveDir = Vector2Int.down;
+        if ((Input.GetKeyDown(KeyCode.A) || Input.GetKeyDown(KeyCode.LeftArrow)) && lastDir != Vector2Int.right) moveDir = Vector2Int.left;
+        if ((Input.GetKeyDown(KeyCode.D) || Input.GetKeyDown(KeyCode.RightArrow)) && lastDir != Vector2Int.left) moveDir = Vector2Int.right;
 
         // --- 逻辑：计算速度递增 ---
         speedTimer += Time.deltaTime;
@@ -207,6 +208,7 @@ public class SnakeGameEngine : MonoBehaviour
             speedTimer = 0f; // 重置计时器
                              // 缩短延迟秒数 = 速度变快。延迟不能低于最小值（速度上限）
             currentTickRate = Mathf.Max(SnakePlugin.MaxSpeedLimit.Value, currentTickRate - SnakePlugin.SpeedIncreaseAmount.Value);
+            UpdateScoreUI();
         }
 
         // 使用递增后的 currentTickRate 控制蛇的移动
@@ -231,6 +233,7 @@ public class SnakeGameEngine : MonoBehaviour
         // The new head is always added first; a plain move then drops the tail, so length stays
         // the same, while eating food skips that drop and the snake grows by one.
         snakeBody.Insert(0, next);
+        lastDir = moveDir;
         snakeIcons.Insert(0, CreateIcon(next, SnakePlugin.snakeSprite, Color.green));
 
         if (next == foodPos)
