@@ -1,5 +1,5 @@
 // Plain stand-in for BepInEx, the plug-in loader that hosts src/Plugin.cs in the game: only the
-// members that the plugin and example/ call. ConfigFile reads and writes the plugin's .cfg file.
+// members that the plugin, example/ and tests/ call. ConfigFile reads and writes the plugin's .cfg file.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

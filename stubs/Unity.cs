@@ -153,7 +153,12 @@ namespace UnityEngine
     public class MonoBehaviour : Component
     {
         internal bool started;
-        public void StartCoroutine(IEnumerator routine) => Frame.Resume(new Frame.Routine { owner = this, body = routine });
+        public void StartCoroutine(IEnumerator routine)
+        {
+            var coroutine = new Frame.Routine { owner = this, body = routine };
+            Frame.routines.Add(coroutine);
+            Frame.Resume(coroutine);
+        }
         public void StopAllCoroutines() => Frame.routines.RemoveAll(r => r.owner == this);
     }
 
@@ -194,7 +199,6 @@ namespace UnityEngine
 
         internal static void Resume(Routine routine)
         {
-            if (!routines.Contains(routine)) routines.Add(routine);
             if (routine.body.MoveNext()) routine.wake = now + ((WaitForSeconds)routine.body.Current).seconds;
             else routines.Remove(routine);
         }
