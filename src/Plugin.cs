@@ -250,6 +250,7 @@ public class SnakeGameEngine : MonoBehaviour
             gridBackgrounds[shrinkPos.x, shrinkPos.y].color = new Color(1, 1, 1, 0);
             // Each call keeps at least one segment, so a snake of length 2 or 3 ends at length 1
             // rather than empty.
+            ShrinkBody(); // drops the tail, as a plain move does
             ShrinkBody(); ShrinkBody(); // 食用瘦身道具缩短 2 格
             if (shrinkObj) Object.Destroy(shrinkObj);
 
