@@ -15,11 +15,11 @@ public class SnakePlugin : BaseUnityPlugin
     public static ConfigEntry<float> CellSize;
     public static ConfigEntry<float> ShrinkSpawnDelay;
 
-    // 新增：速度配置项
+    // 速度配置项
     public static ConfigEntry<float> InitialSpeed;
     public static ConfigEntry<float> SpeedIncreaseInterval;
     public static ConfigEntry<float> SpeedIncreaseAmount;
-    public static ConfigEntry<float> MaxSpeedLimit; // 新增速度上限
+    public static ConfigEntry<float> MaxSpeedLimit; // 速度上限
 
     private GameObject gameCanvas;
     private SnakeGameEngine gameEngine;
@@ -33,7 +33,7 @@ public class SnakePlugin : BaseUnityPlugin
         GridHeight = Config.Bind("2.Grid", "Height", 20);
         CellSize = Config.Bind("2.Grid", "CellSize", 60f);
 
-        // 新增速度配置绑定（写明注释方便你理解）
+        // 速度配置绑定
         InitialSpeed = Config.Bind("3.Speed", "InitialSpeed", 0.3f, "初始速度（秒/格），数值越小越快");
         SpeedIncreaseInterval = Config.Bind("3.Speed", "IncreaseInterval", 10f, "每隔多少秒增加一次速度");
         SpeedIncreaseAmount = Config.Bind("3.Speed", "IncreaseAmount", 0.02f, "每次增加的速度量（即减少的延迟秒数）");
