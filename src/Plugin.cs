@@ -108,7 +108,7 @@ public class SnakeGameEngine : MonoBehaviour
     private GameObject foodObj, shrinkObj;
 
     private float tickTimer = 0f;
-    private float currentTickRate; // 记录当前的实际移动延迟
+    private float currentTickDelay; // 记录当前的实际移动延迟
     private float speedTimer = 0f; // 记录速度增加的计时器
 
     private int score = 0;
@@ -171,7 +171,7 @@ public class SnakeGameEngine : MonoBehaviour
         isGameOver = false; isShrinkInCooldown = false;
         score = 0;
         speedTimer = 0f;
-        currentTickRate = SnakePlugin.InitialSpeed.Value; // 恢复初始速度
+        currentTickDelay = SnakePlugin.InitialSpeed.Value; // 恢复初始速度
         moveDir = lastDir = Vector2Int.right;
 
         UpdateScoreUI();
@@ -207,15 +207,15 @@ public class SnakeGameEngine : MonoBehaviour
         {
             speedTimer = 0f; // 重置计时器
                              // 缩短延迟秒数 = 速度变快。延迟不能低于最小值（速度上限）
-            currentTickRate = Mathf.Max(SnakePlugin.MaxSpeedLimit.Value, currentTickRate - SnakePlugin.SpeedIncreaseAmount.Value);
+            currentTickDelay = Mathf.Max(SnakePlugin.MaxSpeedLimit.Value, currentTickDelay - SnakePlugin.SpeedIncreaseAmount.Value);
             UpdateScoreUI();
         }
 
-        // 使用递增后的 currentTickRate 控制蛇的移动
+        // 使用递增后的 currentTickDelay 控制蛇的移动
         tickTimer += Time.deltaTime;
         // At most one move happens per frame, and the timer is reset to zero, so leftover time is
         // dropped and a delay shorter than a frame gives one move per frame.
-        if (tickTimer >= currentTickRate) { tickTimer = 0f; Move(); }
+        if (tickTimer >= currentTickDelay) { tickTimer = 0f; Move(); }
     }
 
     private void Move()
@@ -279,7 +279,7 @@ public class SnakeGameEngine : MonoBehaviour
     {
         // Shows moves per second; a 0.3 s delay shows as 3.3. Reading InitialSpeed as 0 makes this
         // divide by zero.
-        scoreText.text = $"Score: {score}   Speed: {(1f / currentTickRate):F1} ticks/s";
+        scoreText.text = $"Score: {score}   Speed: {(1f / currentTickDelay):F1} ticks/s";
     }
 
     private System.Collections.IEnumerator SpawnShrinkWithDelay(float delay)
